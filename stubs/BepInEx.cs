@@ -16,12 +16,10 @@ namespace BepInEx
         {
             Guid = guid;
             Name = name;
-            Version = version;
         }
 
         public string Guid { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

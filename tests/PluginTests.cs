@@ -51,6 +51,22 @@ namespace InstantLvlUpSkills.Tests
             get { return _skills.GetSkill(Skills.SkillType.Swords); }
         }
 
+        /// <summary>
+        /// A raise gives only progress, and a death lowers levels.
+        /// </summary>
+        private void AssertTheGamesOwnBehaviour()
+        {
+            _skills.RaiseSkill(Skills.SkillType.Swords);
+
+            Assert.Equal(0f, Swords.m_level);
+            Assert.Equal(1f, Swords.m_accumulator);
+
+            Swords.m_level = 3f;
+            _skills.OnDeath();
+
+            Assert.True(Swords.m_level < 3f);
+        }
+
         [Fact]
         public void EachRaiseGrantsOneWholeLevel()
         {
@@ -102,15 +118,7 @@ namespace InstantLvlUpSkills.Tests
         {
             Load("[General]\nEnabled = false\n");
 
-            _skills.RaiseSkill(Skills.SkillType.Swords);
-
-            Assert.Equal(0f, Swords.m_level);
-            Assert.Equal(1f, Swords.m_accumulator);
-
-            Swords.m_level = 3f;
-            _skills.OnDeath();
-
-            Assert.True(Swords.m_level < 3f);
+            AssertTheGamesOwnBehaviour();
         }
 
         [Fact]
@@ -133,15 +141,7 @@ namespace InstantLvlUpSkills.Tests
             Load(null);
             Program.Send(_plugin, "OnDestroy");
 
-            _skills.RaiseSkill(Skills.SkillType.Swords);
-
-            Assert.Equal(0f, Swords.m_level);
-            Assert.Equal(1f, Swords.m_accumulator);
-
-            Swords.m_level = 3f;
-            _skills.OnDeath();
-
-            Assert.True(Swords.m_level < 3f);
+            AssertTheGamesOwnBehaviour();
         }
     }
 }
