@@ -229,10 +229,6 @@ namespace InstantLvlUpSkills
 
         private sealed class RaiseState
         {
-            public RaiseState()
-            {
-            }
-
             public object Skill;
             public float BeforeLevel;
             public bool Valid;
